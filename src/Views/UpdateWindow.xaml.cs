@@ -20,7 +20,7 @@ namespace SyveTix.Views
             // The check starts only from Idle, so a window opened while a check is running or a
             // result is showing does not start another check.
             if (_vm.Stage == UpdateStage.Idle)
-                await _vm.CheckAsync(manual: true);
+                await _vm.CheckAsync(userInitiated: true);
         }
 
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

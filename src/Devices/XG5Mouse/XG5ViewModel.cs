@@ -259,7 +259,7 @@ namespace SyveTix.Devices.XG5Mouse
             new LedPalette("Pal_Toxic",     new[] { "#006622", "#009933", "#00CC44", "#4DE619", "#99FF00", "#CCFF00" }),
         };
 
-        private readonly LedColorItem _fixedColorItem = new LedColorItem(-1, configurable: true);
+        private readonly LedColorItem _fixedColorItem = new LedColorItem(-1, isConfigurable: true);
 
         public List<string> ActionCategories { get; } = ButtonActionCatalog.PopupCategories;
 
@@ -3078,8 +3078,8 @@ namespace SyveTix.Devices.XG5Mouse
                     {
                         foreach (var s in DpiStages)
                         {
-                            bool active = s.Stage == activeStage;
-                            if (s.IsActive != active) s.IsActive = active;
+                            bool isActive = s.Stage == activeStage;
+                            if (s.IsActive != isActive) s.IsActive = isActive;
                         }
                     }
                 }
