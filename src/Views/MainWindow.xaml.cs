@@ -18,7 +18,8 @@ namespace SyveTix.Views
             InitializeComponent();
             _driver = new XG5Driver();
             _device = new XG5ViewModel(_driver);
-            DeviceView.DataContext = _device;
+            // The XG5 view takes the window's DataContext; the update bar has its own.
+            DataContext = _device;
             UpdateBar.DataContext = _update;
 
             // The startup check is silent: it only lights the "update available" note.
