@@ -69,7 +69,7 @@ namespace SyveTix.Hardware
         public Task<byte[]> ReadMacroInfoAsync(byte infoIndex) => RunAsync(p => p.ReadMacroInfo128(infoIndex));
 
         public Task WriteMacroAsync(byte macroIndex, byte[] data128) =>
-            RunAsync(p => { p.WriteMacro128(macroIndex, data128); return true; });
+            RunExclusiveAsync(p => { p.WriteMacro128(macroIndex, data128); return Task.CompletedTask; });
 
         public Task<string> GetFirmwareBcdAsync() => RunAsync(p => p.GetFirmwareBcd());
 
@@ -80,7 +80,7 @@ namespace SyveTix.Hardware
         public Task<byte> GetActiveStageAsync(byte profile) => RunAsync(p => p.GetCurrentDpiStageRaw(profile, out _));
 
         public Task SetActiveStageAsync(byte profile, byte stage1Based) =>
-            RunAsync(p => { p.SetProfileDpiStage(profile, stage1Based); return true; });
+            RunExclusiveAsync(p => { p.SetProfileDpiStage(profile, stage1Based); return Task.CompletedTask; });
 
         public Task<bool> TrySwitchProfileAsync(byte profile, int retries) =>
             RunAsync(p => p.TrySetCurrentProfileIndex(profile, retries));
