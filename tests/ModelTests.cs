@@ -58,6 +58,20 @@ namespace SyveTix.Tests
         }
 
         [Fact]
+        public void KeysBeyondTheMainBlockAreNotTakenForABlankBlock()
+        {
+            var macro = new MacroDefinition { RepeatCount = 3 };
+            macro.AddKeyTap(0x68, 10, 20);   // F13
+            macro.AddKeyTap(0x73, 10, 20);   // F24
+            macro.AddKeyTap(0x80, 10, 20);   // Volume Up
+
+            var back = MacroDefinition.FromBytes(macro.ToBytes());
+
+            Assert.Equal(3, back.RepeatCount);
+            Assert.Equal(new byte[] { 0x68, 0x68, 0x73, 0x73, 0x80, 0x80 }, back.Actions.Select(a => a.HidKeyCode));
+        }
+
+        [Fact]
         public void MoreActionsThanTheBlockHoldsAreRefused()
         {
             var macro = new MacroDefinition();

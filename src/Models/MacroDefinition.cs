@@ -424,14 +424,14 @@ namespace SyveTix.Models
 
         /// <summary>
         /// Returns true if the given HID key code falls within known valid USB HID
-        /// keyboard usage ranges (0x04-0x65, 0xE0-0xE7, 0xF0-0xF8).
+        /// keyboard usage ranges (0x04-0xA4, 0xE0-0xE7, 0xF0-0xF8).
         /// Used to detect high-end slot garbage that stores 0xFF/0xFD in keycode
         /// bytes instead of real keystroke codes.
         /// </summary>
         private static bool IsValidMacroKeyCode(byte code)
         {
-            // Standard keyboard: 0x04-0x65
-            if (code >= 0x04 && code <= 0x65) return true;
+            // Standard keyboard, F13-F24 and the keyboard page's media keys: 0x04-0xA4
+            if (code >= 0x04 && code <= 0xA4) return true;
             // Modifier keys: 0xE0-0xE7
             if (code >= 0xE0 && code <= 0xE7) return true;
             // Mouse buttons: 0xF0-0xF8
