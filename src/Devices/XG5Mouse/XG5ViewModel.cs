@@ -318,9 +318,10 @@ namespace SyveTix.Devices.XG5Mouse
 
         public void Cleanup()
         {
-            // Detaches from the app-wide language event, which would otherwise keep this instance
-            // reachable.
+            // Detaches from the app-wide language event and stops the device poll, either of
+            // which would otherwise keep this instance reachable.
             Loc.Instance.LanguageChanged -= OnLanguageChanged;
+            _perfPollTimer.Stop();
         }
 
         public ProfileItem ActiveProfile
@@ -1443,12 +1444,13 @@ namespace SyveTix.Devices.XG5Mouse
             // Show the captured key briefly before closing the popup.
             DispatcherTimer timer = null;
             // A 400 ms pause lets the captured key show before the popup closes. The assignment is
-            // applied only if the popup is still open when the timer fires.
+            // applied only if the popup is still open when the timer fires and the button keeps a
+            // left and right click on the mouse.
             timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
             timer.Tick += (s, e) =>
             {
                 timer.Stop();
-                if (_editingButton != null)
+                if (_editingButton != null && KeepsMouseUsable(_editingButton, action))
                 {
                     _editingButton.SelectedAction = action;
                     _editingButton.SelectedCategory = action.Category;
@@ -1563,6 +1565,7 @@ namespace SyveTix.Devices.XG5Mouse
             // Macro entries are type 9 with the play mode (0 normal, 1 loop, 2 hold) in B1 and the
             // 1..100 slot in B2; ScanKeyMatrixForMacroRefs reads the same layout.
             var action = new ButtonAction("Macro", label, 9, _popupMacroType, (byte)slot.Index, 0);
+            if (!KeepsMouseUsable(_editingButton, action)) return;
             _editingButton.SelectedAction = action;
             _editingButton.SelectedCategory = "Macro";
             EditingButton = null;
@@ -1759,9 +1762,12 @@ namespace SyveTix.Devices.XG5Mouse
             catch
             {
                 // A failed read leaves stages and LED slots empty rather than showing another
-                // profile's values.
+                // profile's values, and drops the draft so blocks of two profiles are never saved
+                // together.
                 DpiStages.Clear();
                 LedColors.Clear();
+                _draftProfile = null;
+                ShowStatus(Loc.T("Msg_LoadFailed"));
             }
             finally
             {
@@ -2176,9 +2182,9 @@ namespace SyveTix.Devices.XG5Mouse
 
         private void AddNewMacro()
         {
-            // Takes the first empty slot, or the first one not yet read, which may already hold a
-            // macro on the device.
-            var empty = MacroSlots.FirstOrDefault(s => s.IsEmpty || !s.IsLoaded);
+            // Takes the first slot read from the device as empty; a slot not yet read may already
+            // hold a macro there.
+            var empty = MacroSlots.FirstOrDefault(s => s.IsEmpty);
             if (empty == null)
             {
                 AppDialog.Show(Loc.T("Msg_MacroLimitBody"), Loc.T("Msg_MacroLimitTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
@@ -2573,7 +2579,8 @@ namespace SyveTix.Devices.XG5Mouse
                     try
                     {
                         var image = await _session.ReadMacroAsync((byte)idx);
-                        slot.LoadFromBytes(image);
+                        // A slot edited meanwhile keeps its unsaved edits.
+                        if (!slot.IsDirty) slot.LoadFromBytes(image);
                         slot.IsReferenced = referenced.Contains(idx);
                     }
                     catch
@@ -2620,7 +2627,8 @@ namespace SyveTix.Devices.XG5Mouse
             try
             {
                 var image = await _session.ReadMacroAsync((byte)slot.Index);
-                slot.LoadFromBytes(image);
+                // The full load may have read the slot first, and the user edited it meanwhile.
+                if (!slot.IsDirty) slot.LoadFromBytes(image);
                 OnPropertyChanged(nameof(SelectedMacroDefinition));
                 ResubscribeToMacroActions();
                 RefreshMacroFilter();
@@ -3013,8 +3021,15 @@ namespace SyveTix.Devices.XG5Mouse
 
             var next = _pendingProfileSwitch;
             _pendingProfileSwitch = null;
+            // A failed save leaves IsDirty set: the edits stay, and the combo goes back to their
+            // profile.
+            if (IsDirty)
+            {
+                OnPropertyChanged(nameof(SelectedProfile));
+                return;
+            }
             // The field is set directly so the setter's unsaved-changes prompt is not asked a
-            // second time. If the save failed, IsDirty is still set but the switch goes ahead.
+            // second time.
             _selectedProfile = next;
             OnPropertyChanged(nameof(SelectedProfile));
             await LoadProfileAsync(next.Index);
@@ -3954,11 +3969,13 @@ namespace SyveTix.Devices.XG5Mouse
                 sb.AppendLine(new string('═', 72));
                 sb.AppendLine("STEP 4: MODEL-BASED WRITE/READ VERIFICATION (Macro #100)");
                 sb.AppendLine(new string('─', 72));
+                byte[] original = null;
+                bool restorePending = false;
                 try
                 {
                     // Slot 100 is overwritten with a test macro and then written back from this
-                    // copy. If a step in between throws, the restore below is skipped.
-                    byte[] original = await _session.ReadMacroAsync(100);
+                    // copy. If a step in between throws, the catch below writes it back.
+                    original = await _session.ReadMacroAsync(100);
                     sb.AppendLine("  Read original slot 100: OK ✓");
 
                     var testMacro = new MacroDefinition();
@@ -3977,6 +3994,7 @@ namespace SyveTix.Devices.XG5Mouse
                     sb.AppendLine("  Serialized content:");
                     FormatMacroFromModel(sb, testMacro);
 
+                    restorePending = true;
                     await _session.WriteMacroAsync(100, testData);
                     sb.AppendLine("  Write to slot 100: OK ✓");
 
@@ -4014,6 +4032,7 @@ namespace SyveTix.Devices.XG5Mouse
                         : "  ✗ MODEL VERIFICATION FAILED — Parsed structure differs!");
 
                     await _session.WriteMacroAsync(100, original);
+                    restorePending = false;
                     sb.AppendLine("  Restored original slot 100: OK ✓");
 
                     byte[] restored = await _session.ReadMacroAsync(100);
@@ -4027,6 +4046,18 @@ namespace SyveTix.Devices.XG5Mouse
                 catch (Exception ex)
                 {
                     sb.AppendLine(string.Format("  ✗ WRITE/READ TEST FAILED: {0}", ex.Message));
+                    if (restorePending)
+                    {
+                        try
+                        {
+                            await _session.WriteMacroAsync(100, original);
+                            sb.AppendLine("  Restored original slot 100: OK ✓");
+                        }
+                        catch (Exception restoreEx)
+                        {
+                            sb.AppendLine(string.Format("  ✗ Restore of slot 100 failed: {0}", restoreEx.Message));
+                        }
+                    }
                 }
 
                 sb.AppendLine();
