@@ -258,10 +258,12 @@ namespace SyveTix.Models
                     return a;
             }
 
-            // Dynamically decode modifier shortcut combos for unregistered keyboard macros
+            // Dynamically decode modifier shortcut combos for unregistered keyboard macros; a
+            // combination the layout cannot name keeps its bytes as its label.
             if (b0 == 0x00 && (b1 != 0x00 || b2 != 0x00))
             {
-                string resolved = KeyboardLayoutHelper.ResolveShortcutDisplayName(b1, b2);
+                string resolved = KeyboardLayoutHelper.ResolveShortcutDisplayName(b1, b2)
+                    ?? string.Format("Custom ({0:X2} {1:X2} {2:X2} {3:X2})", b0, b1, b2, b3);
                 return new ButtonAction("Keyboard", resolved, b0, b1, b2, b3);
             }
 
@@ -335,9 +337,9 @@ namespace SyveTix.Models
                 case 0xF8: return "Scroll Down";
                 default:
                     // 0x04–0x63 are named from the layout; 0xF0–0xF8 are mouse codes; anything
-                    // else is shown as hex.
+                    // else, and a key the layout cannot name, is shown as hex.
                     if (code >= 0x04 && code <= 0x63)
-                        return KeyboardLayoutHelper.ResolveHidToDisplayName(code);
+                        return KeyboardLayoutHelper.ResolveHidToDisplayName(code) ?? string.Format("0x{0:X2}", code);
                     return string.Format("0x{0:X2}", code);
             }
         }

@@ -19,7 +19,7 @@ namespace SyveTix.Models
         public MacroActionKind Kind
         {
             get => _kind;
-            set { if (_kind == value) return; _kind = value; OnPropertyChanged(nameof(Kind)); OnPropertyChanged(nameof(IsKeyAction)); OnPropertyChanged(nameof(IsDelay)); OnPropertyChanged(nameof(DisplayLabel)); }
+            set { if (_kind == value) return; _kind = value; OnPropertyChanged(nameof(Kind)); OnPropertyChanged(nameof(IsKeyAction)); OnPropertyChanged(nameof(IsDelay)); OnPropertyChanged(nameof(IsPauseDelay)); OnPropertyChanged(nameof(KeyName)); OnPropertyChanged(nameof(DisplayLabel)); }
         }
         public byte HidKeyCode
         {

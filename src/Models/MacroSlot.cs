@@ -155,13 +155,13 @@ namespace SyveTix.Models
         /// </summary>
         public void LoadFromBytes(byte[] data128)
         {
-            // Stored as a copy, so later changes to the caller's array do not affect it. A null
-            // array throws here, before any state changes.
-            OriginalBytes = (byte[])data128.Clone();
             var def = new MacroDefinition();
-            // The new definition is fully decoded before it is assigned, so the UI never sees a
-            // half-loaded one. A bad length throws before the assignment.
+            // The new definition is fully decoded before anything is assigned, so the UI never
+            // sees a half-loaded one. A null array or a bad length throws before any state
+            // changes.
             def.LoadFromBytes(data128);
+            // Stored as a copy, so later changes to the caller's array do not affect it.
+            OriginalBytes = (byte[])data128.Clone();
             Definition = def;
             // Cleared only after a successful decode, because the slot now matches the device.
             IsDirty    = false;

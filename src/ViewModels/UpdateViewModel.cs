@@ -57,13 +57,17 @@ namespace SyveTix.ViewModels
 
         public bool IsBusy => Stage == UpdateStage.Checking || Stage == UpdateStage.Downloading;
 
-        public bool CanInstall => Stage == UpdateStage.Available || Stage == UpdateStage.Ready;
+        /// <summary>
+        /// Also true after a failed launch of a downloaded installer, which can be launched again.
+        /// </summary>
+        public bool CanInstall => Stage == UpdateStage.Available || Stage == UpdateStage.Ready
+                                  || (Stage == UpdateStage.Failed && _installerPath != null);
 
         public bool ShowProgress => Stage == UpdateStage.Downloading;
 
         /// <summary>
-        /// True only in Idle, UpToDate and Failed. In those stages there is nothing to install and
-        /// nothing running.
+        /// True only in Idle, UpToDate and Failed, when there is nothing to install and nothing
+        /// running.
         /// </summary>
         public bool ShowCheckButton => !CanInstall && !IsBusy;
 
@@ -175,6 +179,8 @@ namespace SyveTix.ViewModels
             // that do not go through the command's CanExecute.
             if (IsBusy) return;
 
+            // A new check starts over; an installer downloaded before is not launched from it.
+            _installerPath = null;
             Stage = UpdateStage.Checking;
 
             // The await resumes on the captured context, so the property notifications and Stage
@@ -207,7 +213,7 @@ namespace SyveTix.ViewModels
 
             // An installer that has already been downloaded is launched again without downloading
             // it a second time. This is how a retry after a failed launch works.
-            if (Stage == UpdateStage.Ready && _installerPath != null)
+            if ((Stage == UpdateStage.Ready || Stage == UpdateStage.Failed) && _installerPath != null)
             {
                 Install();
                 return;
@@ -263,6 +269,10 @@ namespace SyveTix.ViewModels
             // _manifest.
             UpdateService.SkipVersion(_manifest.Version);
             _manifest = null;
+            OnPropertyChanged(nameof(AvailableVersion));
+            OnPropertyChanged(nameof(ReleaseDate));
+            OnPropertyChanged(nameof(IsMandatory));
+            OnPropertyChanged(nameof(HasNotes));
             Stage = UpdateStage.Idle;
         }
 
