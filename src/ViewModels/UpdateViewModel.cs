@@ -66,8 +66,8 @@ namespace SyveTix.ViewModels
         public bool ShowProgress => Stage == UpdateStage.Downloading;
 
         /// <summary>
-        /// True only in Idle, UpToDate and Failed, when there is nothing to install and nothing
-        /// running.
+        /// True when there is nothing to install and nothing running: in Idle, UpToDate, and
+        /// Failed unless a downloaded installer can be launched again.
         /// </summary>
         public bool ShowCheckButton => !CanInstall && !IsBusy;
 
