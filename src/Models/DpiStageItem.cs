@@ -54,8 +54,8 @@ namespace SyveTix.Models
         /// Computed from Hue, Sat and Val on every read. The brush getter returns a new brush each
         /// time.
         /// </summary>
-        public System.Windows.Media.Color SelectedColor { get { return HsvToRgb(Hue, Sat, Val); } }
-        public System.Windows.Media.Brush SelectedColorBrush { get { return new System.Windows.Media.SolidColorBrush(SelectedColor); } }
+        public Color SelectedColor { get { return HsvToRgb(Hue, Sat, Val); } }
+        public Brush SelectedColorBrush { get { return new SolidColorBrush(SelectedColor); } }
         public double SatPercent { get { return Sat * 100.0; } }
         public double ValPercent { get { return Val * 100.0; } }
 
@@ -81,7 +81,7 @@ namespace SyveTix.Models
                 {
                     // ColorConverter throws on text it cannot parse, and the catch below leaves
                     // the color as it was.
-                    var rgb = (Color)System.Windows.Media.ColorConverter.ConvertFromString(s);
+                    var rgb = (Color)ColorConverter.ConvertFromString(s);
                     double h, ss, vv;
                     RgbToHsv(rgb, out h, out ss, out vv);
                     if(Math.Abs(_h - h) < 0.0001 && Math.Abs(_s - ss) < 0.0001 && Math.Abs(_v - vv) < 0.0001) return;
@@ -117,7 +117,7 @@ namespace SyveTix.Models
 
         private static double Clamp(double v, double min, double max) { return v < min ? min : (v > max ? max : v); }
 
-        public static System.Windows.Media.Color HsvToRgb(double h, double s, double v)
+        public static Color HsvToRgb(double h, double s, double v)
         {
             h = ((h % 360) + 360) % 360;
             s = Clamp(s, 0, 1); v = Clamp(v, 0, 1);
@@ -135,7 +135,7 @@ namespace SyveTix.Models
             return Color.FromRgb(r, g, b);
         }
 
-        public static void RgbToHsv(System.Windows.Media.Color c, out double h, out double s, out double v)
+        public static void RgbToHsv(Color c, out double h, out double s, out double v)
         {
             double rn = c.R / 255.0, gn = c.G / 255.0, bn = c.B / 255.0;
             double max = Math.Max(rn, Math.Max(gn, bn)), min = Math.Min(rn, Math.Min(gn, bn));

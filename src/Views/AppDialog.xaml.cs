@@ -115,21 +115,21 @@ namespace SyveTix.Views
         private void ApplyIcon(MessageBoxImage icon)
         {
             string geom;
-            System.Windows.Media.Brush stroke;
+            Brush stroke;
             switch (icon)
             {
                 case MessageBoxImage.Error:
                     geom = GlyphError;
-                    stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xED, 0x1C, 0x24));
+                    stroke = new SolidColorBrush(Color.FromRgb(0xED, 0x1C, 0x24));
                     break;
                 case MessageBoxImage.Warning:
                     geom = GlyphWarning;
-                    stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0xAA, 0x33));
+                    stroke = new SolidColorBrush(Color.FromRgb(0xFF, 0xAA, 0x33));
                     break;
                 case MessageBoxImage.Question:
                 case MessageBoxImage.Asterisk:
                     geom = GlyphInfo;
-                    stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x9F, 0xAA, 0xAA));
+                    stroke = new SolidColorBrush(Color.FromRgb(0x9F, 0xAA, 0xAA));
                     break;
                 default:
                     // None and any other icon value collapse the glyph, so the title moves to the
@@ -138,7 +138,7 @@ namespace SyveTix.Views
                     return;
             }
 
-            Glyph.Data = System.Windows.Media.Geometry.Parse(geom);
+            Glyph.Data = Geometry.Parse(geom);
             // The glyphs are open stroke paths; a fill would cover the inner marks.
             Glyph.Fill = null;
             Glyph.Stroke = stroke;

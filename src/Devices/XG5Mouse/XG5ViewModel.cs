@@ -211,7 +211,7 @@ namespace SyveTix.Devices.XG5Mouse
         private const int SyncRetryDelayMs = 500;
 
         // Recording state: the stopwatch measures the gap since the last key event.
-        private System.Diagnostics.Stopwatch _recordStopwatch;
+        private Stopwatch _recordStopwatch;
         private int _macroRecordActionCount;
         private readonly HashSet<byte> _recordHeldKeys = new HashSet<byte>();
 
@@ -2060,7 +2060,7 @@ namespace SyveTix.Devices.XG5Mouse
                 if (_macroKeyOptionsGrouped == null)
                 {
                     _macroKeyOptionsGrouped = CollectionViewSource.GetDefaultView(
-                        new System.Collections.Generic.List<MacroKeyOption>(MacroAction.AllKeyOptions));
+                        new List<MacroKeyOption>(MacroAction.AllKeyOptions));
                     _macroKeyOptionsGrouped.GroupDescriptions.Add(
                         new PropertyGroupDescription("Group"));
                 }
@@ -2549,7 +2549,7 @@ namespace SyveTix.Devices.XG5Mouse
             IsMacrosLoading = true;
             try
             {
-                var referenced = new System.Collections.Generic.HashSet<int>();
+                var referenced = new HashSet<int>();
                 for (byte profile = 1; profile <= 5; profile++)
                 {
                     try
@@ -2646,7 +2646,7 @@ namespace SyveTix.Devices.XG5Mouse
         {
             if (matrix == null || matrix.Length < 64) return;
 
-            var referenced = new System.Collections.Generic.HashSet<int>();
+            var referenced = new HashSet<int>();
             ScanKeyMatrixForMacroRefs(matrix, referenced);
 
             foreach (var slot in MacroSlots)
@@ -2657,7 +2657,7 @@ namespace SyveTix.Devices.XG5Mouse
         /// Walk every 4-byte entry in a key matrix image and collect macro
         /// indices from entries with ActionType == 0x09.
         /// </summary>
-        private static void ScanKeyMatrixForMacroRefs(byte[] km, System.Collections.Generic.HashSet<int> result)
+        private static void ScanKeyMatrixForMacroRefs(byte[] km, HashSet<int> result)
         {
             if (km == null) return;
             for (int slot = 0; slot < 16; slot++)

@@ -299,7 +299,7 @@ namespace SyveTix.Infrastructure.Update
                     Arguments = "/SILENT /NORESTART /CLOSEAPPLICATIONS",
                     UseShellExecute = true,
                 };
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
             }
             catch (Exception e)
             {

@@ -253,7 +253,7 @@ namespace SyveTix.Views.Controls
             SetHue(e.GetPosition(HueImage));
         }
 
-        private void Hue_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Hue_MouseMove(object sender, MouseEventArgs e)
         {
             if(!HueImage.IsMouseCaptured) return;
             SetHue(e.GetPosition(HueImage));
@@ -264,7 +264,7 @@ namespace SyveTix.Views.Controls
             ReleaseAnyMouseCapture();
         }
 
-        private void Hue_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Hue_LostMouseCapture(object sender, MouseEventArgs e)
         {
         }
 
@@ -275,7 +275,7 @@ namespace SyveTix.Views.Controls
             SetSv(e.GetPosition(SvImage));
         }
 
-        private void Sv_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Sv_MouseMove(object sender, MouseEventArgs e)
         {
             if(!SvImage.IsMouseCaptured) return;
             SetSv(e.GetPosition(SvImage));
@@ -286,7 +286,7 @@ namespace SyveTix.Views.Controls
             ReleaseAnyMouseCapture();
         }
 
-        private void Sv_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Sv_LostMouseCapture(object sender, MouseEventArgs e)
         {
         }
 
@@ -334,13 +334,13 @@ namespace SyveTix.Views.Controls
         /// A press anywhere in the control while either image still holds capture ends that drag
         /// first.
         /// </summary>
-        private void Root_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Root_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             if((SvImage?.IsMouseCaptured ?? false) || (HueImage?.IsMouseCaptured ?? false))
                 ReleaseAnyMouseCapture();
         }
 
-        private void Root_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void Root_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Marked handled so Escape does not travel on to other handlers.
             if(e.Key == Key.Escape)
@@ -357,9 +357,9 @@ namespace SyveTix.Views.Controls
         /// </summary>
         private void ClosePopup()
         {
-            var item = this.DataContext as SyveTix.Models.DpiStageItem;
+            var item = this.DataContext as DpiStageItem;
             if(item != null) { item.IsColorPickerOpen = false; return; }
-            var led = this.DataContext as SyveTix.Models.LedColorItem;
+            var led = this.DataContext as LedColorItem;
             if(led != null) { led.IsColorPickerOpen = false; return; }
         }
 
@@ -370,7 +370,7 @@ namespace SyveTix.Views.Controls
         {
             if(SvImage != null && SvImage.IsMouseCaptured) SvImage.ReleaseMouseCapture();
             if(HueImage != null && HueImage.IsMouseCaptured) HueImage.ReleaseMouseCapture();
-            if(System.Windows.Input.Mouse.Captured != null) System.Windows.Input.Mouse.Capture(null);
+            if(Mouse.Captured != null) Mouse.Capture(null);
         }
 
         /// <summary>
