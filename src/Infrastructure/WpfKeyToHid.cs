@@ -54,11 +54,9 @@ namespace SyveTix.Infrastructure
                 if (scanCode == 0)
                     return null;
 
-                byte sb;
-                if (!KeyboardLayoutHelper.ScanToHid.TryGetValue(scanCode, out sb))
+                if (!KeyboardLayoutHelper.ScanToHid.TryGetValue(scanCode, out hidUsage))
                     return null;
 
-                hidUsage = sb;
                 displayName = KeyboardLayoutHelper.ResolveShortcutDisplayName(modByte, hidUsage);
             }
 

@@ -730,7 +730,7 @@ namespace SyveTix.Devices.XG5Mouse
             if (_draftProfile == null || _draftProfile.Length != 128) return;
 
             // a bitmask, and 0x08 = 125 Hz
-            byte rate = 0x01;
+            byte rate;
             switch (_pendingReportRate)
             {
                 case 0x01: rate = 0x01; break; // 1000 Hz
@@ -1442,11 +1442,10 @@ namespace SyveTix.Devices.XG5Mouse
             OnPropertyChanged(nameof(IsRecording));
 
             // Show the captured key briefly before closing the popup.
-            DispatcherTimer timer = null;
             // A 400 ms pause lets the captured key show before the popup closes. The assignment is
             // applied only if the popup is still open when the timer fires and the button keeps a
             // left and right click on the mouse.
-            timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
             timer.Tick += (s, e) =>
             {
                 timer.Stop();
