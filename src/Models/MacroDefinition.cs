@@ -389,7 +389,7 @@ namespace SyveTix.Models
             int invalidCount = 0;
             // This walk mirrors LoadFromBytes but only counts entries. It does not build any
             // actions.
-            for (int pos = 2; pos < data.Length - 1; pos += 2)
+            for (int pos = ActionsOffset; pos < data.Length - 1; pos += 2)
             {
                 byte df = data[pos];
                 byte kc = data[pos + 1];

@@ -1820,7 +1820,7 @@ namespace SyveTix.Devices.XG5Mouse
                 // A raw 0xFF stage may stand for a DPI above the raw range; the value saved
                 // locally for display is shown only when it lies in 12751..16000.
                 if (raw == 0xFF && displayed.TryGetValue(i + 1, out stringDpi) &&
-                    stringDpi > 12750 && stringDpi <= 16000)
+                    stringDpi > MouseProtocol.DpiHardwareMax && stringDpi <= MouseProtocol.DpiMax)
                     dpi = stringDpi;
 
                 // Mirror the stage DPI into the parallel table at [92 + i].
@@ -2018,7 +2018,7 @@ namespace SyveTix.Devices.XG5Mouse
         private void InitMacroSlots()
         {
             MacroSlots.Clear();
-            for (int i = 1; i <= 100; i++)
+            for (int i = 1; i <= XG5FactoryBaseline.MacroSlotCount; i++)
             {
                 MacroSlots.Add(new MacroSlot(i, null));
             }
@@ -2193,7 +2193,7 @@ namespace SyveTix.Devices.XG5Mouse
             {
                 // A slot that was never read is seeded with a blank image: byte 1 holds the repeat
                 // count, set to 1.
-                byte[] blank = new byte[128];
+                byte[] blank = new byte[MacroDefinition.BlockSize];
                 blank[0] = 0x00;
                 blank[1] = 1;
                 empty.LoadFromBytes(blank);
@@ -2388,7 +2388,7 @@ namespace SyveTix.Devices.XG5Mouse
             if (_selectedMacroSlot == null || !_selectedMacroSlot.IsLoaded) return;
             if (_selectedMacroSlot.Definition == null)
             {
-                byte[] blank = new byte[128];
+                byte[] blank = new byte[MacroDefinition.BlockSize];
                 blank[1] = 1; // default repeat count
                 _selectedMacroSlot.LoadFromBytes(blank);
             }
@@ -2565,7 +2565,7 @@ namespace SyveTix.Devices.XG5Mouse
                 // Slots used by a profile button are read first so they are ready soonest; the
                 // rest follow in index order. Each index appears once.
                 var order = new List<int>(referenced.OrderBy(x => x));
-                for (int idx = 1; idx <= 100; idx++)
+                for (int idx = 1; idx <= XG5FactoryBaseline.MacroSlotCount; idx++)
                 {
                     if (!referenced.Contains(idx)) order.Add(idx);
                 }
@@ -2669,7 +2669,7 @@ namespace SyveTix.Devices.XG5Mouse
 
                 // Only indices 1..100 count, matching the macro slot range; other values in a
                 // type-9 entry are ignored.
-                if (action == 0x09 && macroIdx >= 1 && macroIdx <= 100)
+                if (action == 0x09 && macroIdx >= 1 && macroIdx <= XG5FactoryBaseline.MacroSlotCount)
                     result.Add(macroIdx);
             }
         }
@@ -3178,7 +3178,7 @@ namespace SyveTix.Devices.XG5Mouse
                     string key = _driver.Descriptor.Key;
                     // Values above 12750 cannot be told apart in the raw byte, so they are stored
                     // per device, profile and stage for display on the next load.
-                    if (snapped > 12750)
+                    if (snapped > MouseProtocol.DpiHardwareMax)
                         DpiDisplayStore.Save(key, SelectedProfile.Index, stage.Stage, snapped);
                     else
                         DpiDisplayStore.Clear(key, SelectedProfile.Index, stage.Stage);
@@ -3277,7 +3277,7 @@ namespace SyveTix.Devices.XG5Mouse
                     if (!ByteArrayEqual(proto.ReadKeyMatrix128(p), XG5FactoryBaseline.KeyMatrix(p)))
                         differing.Add("key matrix " + p.ToString());
                 }
-                for (int i = 1; i <= 100; i++)
+                for (int i = 1; i <= XG5FactoryBaseline.MacroSlotCount; i++)
                 {
                     byte slot = (byte)i;
                     ReportResetProgress(++scanned, total);
@@ -3372,7 +3372,7 @@ namespace SyveTix.Devices.XG5Mouse
                         await RestoreBlockAsync(string.Format("key matrix {0}", profile), XG5FactoryBaseline.KeyMatrix(profile),
                             () => proto.ReadKeyMatrix128(profile), b => proto.WriteKeyMatrix128(profile, b));
                     }
-                    for (int i = 1; i <= 100; i++)
+                    for (int i = 1; i <= XG5FactoryBaseline.MacroSlotCount; i++)
                     {
                         byte slot = (byte)i;
                         await RestoreBlockAsync(string.Format("macro {0}", slot), XG5FactoryBaseline.Macro(slot),
@@ -3503,7 +3503,7 @@ namespace SyveTix.Devices.XG5Mouse
                 sb.AppendLine("MACRO SLOTS (0x8F) — read-only summary, slots 1..100");
                 sb.AppendLine(new string('═', 72));
                 int nonEmpty = 0;
-                for (byte i = 1; i <= 100; i++)
+                for (byte i = 1; i <= XG5FactoryBaseline.MacroSlotCount; i++)
                 {
                     try
                     {
@@ -3700,7 +3700,7 @@ namespace SyveTix.Devices.XG5Mouse
                         captured++;
                 }
 
-                for (byte i = 1; i <= 100; i++)
+                for (byte i = 1; i <= XG5FactoryBaseline.MacroSlotCount; i++)
                 {
                     byte idx = i;
                     SyncStatusMessage = string.Format("Capturing macro {0}/100", idx);
@@ -3901,7 +3901,7 @@ namespace SyveTix.Devices.XG5Mouse
                             byte action = km[off];
                             byte type = km[off + 1];
                             byte macroIdx = km[off + 2];
-                            if (action == 0x09 && macroIdx >= 1 && macroIdx <= 100)
+                            if (action == 0x09 && macroIdx >= 1 && macroIdx <= XG5FactoryBaseline.MacroSlotCount)
                             {
                                 macroIndicesFound.Add(macroIdx);
                                 string typeName = "Normal";
@@ -3946,7 +3946,7 @@ namespace SyveTix.Devices.XG5Mouse
                             bool same = true;
                             // Compares the first 128 bytes, so both images must be at least that
                             // long.
-                            for (int k = 0; k < 128; k++)
+                            for (int k = 0; k < MacroDefinition.BlockSize; k++)
                             {
                                 if (raw[k] != back[k]) { same = false; break; }
                             }
@@ -3986,7 +3986,7 @@ namespace SyveTix.Devices.XG5Mouse
                     testMacro.Actions.Add(MacroAction.PureDelay(100));
                     testMacro.Actions.Add(MacroAction.KeyAction(MacroActionKind.KeyRelease, 225, 10));
                     sb.AppendLine(string.Format("  Built test macro: {0} actions, repeat={1}, capacity={2}/{3}",
-                        testMacro.ActionCount, testMacro.RepeatCount, testMacro.SerializedPairCount, 63));
+                        testMacro.ActionCount, testMacro.RepeatCount, testMacro.SerializedPairCount, MacroDefinition.MaxActionPairs));
 
                     byte[] testData = testMacro.ToBytes();
                     sb.AppendLine("  Model.ToBytes(): OK ✓");
@@ -4001,7 +4001,7 @@ namespace SyveTix.Devices.XG5Mouse
                     sb.AppendLine("  Read back slot 100: OK ✓");
 
                     bool bytesMatch = true;
-                    for (int k = 0; k < 128; k++)
+                    for (int k = 0; k < MacroDefinition.BlockSize; k++)
                     {
                         if (testData[k] != readBack[k]) { bytesMatch = false; break; }
                     }
@@ -4036,7 +4036,7 @@ namespace SyveTix.Devices.XG5Mouse
 
                     byte[] restored = await _session.ReadMacroAsync(100);
                     bool restoreOk = true;
-                    for (int k = 0; k < 128; k++)
+                    for (int k = 0; k < MacroDefinition.BlockSize; k++)
                     {
                         if (original[k] != restored[k]) { restoreOk = false; break; }
                     }
@@ -4090,7 +4090,7 @@ namespace SyveTix.Devices.XG5Mouse
             }
 
             sb.AppendLine(string.Format("  Actions: {0}  |  Pairs used: {1}/{2}  |  Duration: {3}ms",
-                macro.ActionCount, macro.SerializedPairCount, 63, macro.TotalDurationMs));
+                macro.ActionCount, macro.SerializedPairCount, MacroDefinition.MaxActionPairs, macro.TotalDurationMs));
             sb.AppendLine("  ───────────────────────────────────────────────");
             sb.AppendLine("  #   Type      Delay      Key");
             sb.AppendLine("  ───────────────────────────────────────────────");
