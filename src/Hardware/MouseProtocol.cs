@@ -193,8 +193,8 @@ namespace SyveTix.Hardware
 
             // When the input length is 65, byte 0 is the report ID and bytes 1..64 are payload.
             // Two reports therefore fill the 128-byte buffer.
-            int insPrefixLen2 = _inputLen == 65 ? 1 : 0;
-            int insPayloadLen = _inputLen - insPrefixLen2; // 64
+            int insPrefixLen = _inputLen == 65 ? 1 : 0;
+            int insPayloadLen = _inputLen - insPrefixLen; // 64
 
             var buf = new byte[128];
             int filled = 0;
@@ -205,7 +205,7 @@ namespace SyveTix.Hardware
             {
                 var report = ReadOneInputReportBlocking();
                 int take = Math.Min(insPayloadLen, 128 - filled);
-                Buffer.BlockCopy(report, insPrefixLen2, buf, filled, take);
+                Buffer.BlockCopy(report, insPrefixLen, buf, filled, take);
                 filled += take;
             }
 
@@ -454,8 +454,8 @@ namespace SyveTix.Hardware
             // Start read (0x8D) using feature report
             StartKeyMatrixReadStream8D(profile);
 
-            int insPrefixLen2 = _inputLen == 65 ? 1 : 0;
-            int insPayloadLen = _inputLen - insPrefixLen2; // 64
+            int insPrefixLen = _inputLen == 65 ? 1 : 0;
+            int insPayloadLen = _inputLen - insPrefixLen; // 64
 
             var buf = new byte[128];
             int filled = 0;
@@ -464,7 +464,7 @@ namespace SyveTix.Hardware
             {
                 var report = ReadOneInputReportBlocking(); // blocking ReadFile to ensure we wait correctly
                 int take = Math.Min(insPayloadLen, 128 - filled);
-                Buffer.BlockCopy(report, insPrefixLen2, buf, filled, take);
+                Buffer.BlockCopy(report, insPrefixLen, buf, filled, take);
                 filled += take;
             }
 
@@ -598,8 +598,8 @@ namespace SyveTix.Hardware
 
             StartReadStreamGeneric(readCmd, param, timeoutMs: 60000, label: label);
 
-            int insPrefixLen2 = _inputLen == 65 ? 1 : 0;
-            int insPayloadLen = _inputLen - insPrefixLen2; // usually 64
+            int insPrefixLen = _inputLen == 65 ? 1 : 0;
+            int insPayloadLen = _inputLen - insPrefixLen; // usually 64
 
             var buf = new byte[128];
             int filled = 0;
@@ -608,7 +608,7 @@ namespace SyveTix.Hardware
             {
                 var report = ReadOneInputReportBlocking();
                 int take = Math.Min(insPayloadLen, 128 - filled);
-                Buffer.BlockCopy(report, insPrefixLen2, buf, filled, take);
+                Buffer.BlockCopy(report, insPrefixLen, buf, filled, take);
                 filled += take;
             }
 

@@ -6,7 +6,7 @@ using System.Reflection;
 namespace SyveTix.Devices.XG5Mouse
 {
     /// <summary>
-    /// Factory-fresh byte images of the 116 configuration blocks a brand-new G5 carries:
+    /// Factory-fresh byte images of the 116 configuration blocks a brand-new XG5 carries:
     /// six profile attribute blocks, six key matrices, four macro info blocks and
     /// 100 macro slots, each 128 bytes long.
     ///

@@ -977,7 +977,7 @@ namespace SyveTix.Devices.XG5Mouse
             {
                 // User value is 1..SpeedSteps — derived from the fast/slow range
                 // for the current effect
-                int max = HasSpeed ? SpeedSteps : MacroRecordMinDelay;
+                int max = SpeedSteps;
                 value = Math.Max(1, Math.Min(max, value));
                 if (_ledSpeed == value) return;
                 _ledSpeed = value;
@@ -1783,9 +1783,9 @@ namespace SyveTix.Devices.XG5Mouse
             if (p == null || p.Length != 128)
                 return;
 
-            byte enumCount = p[70];
-            if (enumCount < 1) enumCount = 1;
-            if (enumCount > 8) enumCount = 8;
+            byte stageCount = p[70];
+            if (stageCount < 1) stageCount = 1;
+            if (stageCount > 8) stageCount = 8;
 
             byte dpiActive = p[100];
 
@@ -1811,17 +1811,17 @@ namespace SyveTix.Devices.XG5Mouse
                 ? DpiDisplayStore.Load(_driver.Descriptor.Key, SelectedProfile.Index)
                 : new Dictionary<int, int>();
 
-            for (int i = 0; i < enumCount; i++)
+            for (int i = 0; i < stageCount; i++)
             {
                 byte raw = p[84 + i];
                 int dpi = MouseProtocol.RawToDpi(raw);
 
-                int stringDpi;
+                int displayedDpi;
                 // A raw 0xFF stage may stand for a DPI above the raw range; the value saved
                 // locally for display is shown only when it lies in 12751..16000.
-                if (raw == 0xFF && displayed.TryGetValue(i + 1, out stringDpi) &&
-                    stringDpi > MouseProtocol.DpiHardwareMax && stringDpi <= MouseProtocol.DpiMax)
-                    dpi = stringDpi;
+                if (raw == 0xFF && displayed.TryGetValue(i + 1, out displayedDpi) &&
+                    displayedDpi > MouseProtocol.DpiHardwareMax && displayedDpi <= MouseProtocol.DpiMax)
+                    dpi = displayedDpi;
 
                 // Mirror the stage DPI into the parallel table at [92 + i].
                 _draftProfile[92 + i] = raw;
